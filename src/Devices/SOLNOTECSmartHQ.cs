@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Crestron.SimplSharp;
-using Crestron.SimplSharpPro;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net;
@@ -22,7 +21,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     public class SOLNOTECSmartHQ : SOLNOTECBaseActions
     {
-        public const string cApiUrl = "https://client.mysmarthq.com/v2/";
+        public static string cApiUrl = "https://client.mysmarthq.com/v2/";
         public const string cClientId = "YOUR_CLIENT_ID";
         public const string cClientSecret = "YOUR_CLIENT_SECRET";
         public const string cRedirect = "https://redirect.example/smarthq/";
@@ -367,7 +366,7 @@ namespace SOLNOTEC.Devices
                     device = new SmartHQAppliance();
                     device.onConsole = onConsole;
                     device.onException = onException;
-                    device.smartHQ = this;
+                    device.hub = this;
                     device.isAvailable = true;
 
                     this.Devices[deviceId] = device;
@@ -375,7 +374,7 @@ namespace SOLNOTEC.Devices
             }
 
             // Load runs outside the lock so callbacks and parsing do not hold the Devices lock.
-            bool changed = device.Load(v);
+            bool changed = device.ack(v);
 
             // A new device raises onAdd only, even if Load reported changes; onUpdate is for
             // devices already known.
@@ -631,12 +630,12 @@ namespace SOLNOTEC.Devices
                 switch (resource)
                 {
                     case SOLNOTECJson.cPropertiesChanged:          // Property values changed
-                        if (device != null && device.handleProperties((JObject)json))
+                        if (device != null && device.ackService((JObject)json))
                             onUpdate?.Invoke(device);
                         break;
 
                     case SOLNOTECJson.cDataModelUpdated:
-                        if (device != null && device.gotDataModel((string)json[SOLNOTECJson.cNamespaces] ?? string.Empty))
+                        if (device != null && device.ackAvailable((string)json[SOLNOTECJson.cNamespaces] ?? string.Empty))
                             onUpdate?.Invoke(device);
                         break;
 
@@ -647,9 +646,9 @@ namespace SOLNOTEC.Devices
                         JArray alerts = json[SOLNOTECJson.cAlerts] as JArray;
                         if (alerts != null)
                             foreach (JToken alert in alerts)
-                                device.handleProperties(alert);
+                                device.ackService(alert);
 
-                        device.setAlertType((string)json[SOLNOTECJson.cAlertType] ?? string.Empty);
+                        device.lastAlertType = (string)json[SOLNOTECJson.cAlertType] ?? string.Empty;
                         device.lastAlert = SmartHQAppliance.alertWords(device.lastAlertType);
                         device.lastAlertTime = DateTime.Now;
 
@@ -668,7 +667,7 @@ namespace SOLNOTEC.Devices
                         string opCode = (string)json[SOLNOTECJson.cOpCode] ?? string.Empty;
 
                         // Appliance gone from the account: drop it; otherwise reload that device
-                        if (opCode == SOLNOTECJson.cDeviceAdded || opCode == SOLNOTECJson.cDeviceRemoved)
+                        if (opCode == SOLNOTECJson.cDeviceRemoved)
                         {
                             removeDevice((string)json[SmartHQAppliance.cHeaderDeviceId]);
                             break;

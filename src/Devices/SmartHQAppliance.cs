@@ -14,6 +14,8 @@ namespace SOLNOTEC.Devices
     public class SmartHQAppliance : SOLNOTECApplianceDevice
     {
         public const string cPrefix = "cloud.smarthq.";
+        /// <summary>Name of the device id in entities and messages.</summary>
+        public const string cHeaderDeviceId = "id";
 
         /// <summary>Hub (back-reference) that owns the connection.</summary>
         internal SOLNOTECSmartHQ hub;
@@ -227,7 +229,7 @@ namespace SOLNOTEC.Devices
             {
                 // This returns the first match in dictionary order. If several services share the
                 // tail, which one is returned is not defined; use findAll to get all of them.
-                return this.services.Values.FirstOrDefault(s => s.tail(s.key) == serviceTail
+                return this.services.Values.FirstOrDefault(s => s.tail(s.serviceId) == serviceTail
                                                              && (domainTail == null || s.tail(s.domainType) == domainTail));
             }
         }
@@ -235,7 +237,7 @@ namespace SOLNOTEC.Devices
         /// <summary>All services matching the tail.</summary>
         public List<SmartHQService> findAll(string serviceTail)
         {
-            lock (this.services) { return this.services.Values.Where(s => s.tail(s.key) == serviceTail).ToList(); }
+            lock (this.services) { return this.services.Values.Where(s => s.tail(s.serviceId) == serviceTail).ToList(); }
         }
 
         private SmartHQService runStatus
@@ -347,8 +349,8 @@ namespace SOLNOTEC.Devices
 
             // Start is offered either as a run.start service under end.run or as the "Start"
             // choice key; either one is enough.
-            this.hasStart = find("end.run", "run.start") != null || all.Any(s => s.key.EndsWith(":./cloud.smarthq.end.run/end.run/.choice/Start"));
-            this.hasStop = find("end.run", "run.stop") != null || all.Any(s => s.key.EndsWith(":./cloud.smarthq.end.run/end.run/.choice/Stop"));
+            this.hasStart = find("end.run", "run.start") != null || all.Any(s => s.serviceId.EndsWith(":./cloud.smarthq.end.run/end.run/.choice/Start"));
+            this.hasStop = find("end.run", "run.stop") != null || all.Any(s => s.serviceId.EndsWith(":./cloud.smarthq.end.run/end.run/.choice/Stop"));
 
             // Alerts are mapped to labels, alert types whose label comes out empty (such as "none"
             // or "unknown") are dropped, and labels that differ only in case are merged. For
@@ -359,7 +361,7 @@ namespace SOLNOTEC.Devices
 
             // This is the latest operated time of any service. With no services, or only services
             // at DateTime.MinValue, lastSeen is left unchanged.
-            DateTime newest = all.Select(s => s.operated).DefaultIfEmpty(DateTime.MinValue).Max();
+            DateTime newest = all.Select(s => s.lastStateTime).DefaultIfEmpty(DateTime.MinValue).Max();
             if (newest > DateTime.MinValue) this.lastSeen = newest.ToLocalTime();
         }
 
@@ -454,7 +456,7 @@ namespace SOLNOTEC.Devices
                         // New keys create a service. Services left out of this entity are kept,
                         // not removed.
                         if (!this.services.TryGetValue(key, out SmartHQService stored)) this.services[key] = stored = new SmartHQService();
-                        changed |= stored.ack(service);
+                        changed |= stored.update(service);
                     }
                 }
             }
@@ -481,7 +483,7 @@ namespace SOLNOTEC.Devices
             }
             // The service's ack runs outside the map lock. Only the lookup-or-add step is under
             // the lock.
-            bool changed = stored.ack(data);
+            bool changed = stored.update(data);
             this.deviceStatus();
             return changed;
         }

@@ -53,7 +53,7 @@ namespace SOLNOTEC.Devices
         public string token => _refresh;
 
         /// <summary>Authorization URL - the cloud that handles the account</summary>
-        public const string cAuthUrl = "https://accounts.brillion.geappliances.com/";
+        public static string cAuthUrl = "https://accounts.brillion.geappliances.com/";
         public const string cForm = "application/x-www-form-urlencoded";
         public const string cRegionCookie = "abgea_region";
         public const string cRegion = "us-east-1";
@@ -495,7 +495,7 @@ namespace SOLNOTEC.Devices
 
         #region urls used with Auth0 account integration
 
-        private const string cOAuth2Auth = "/oauth2/authorize";
+        private const string cOAuth2Auth = "/oauth2/authorize?";
         private const string cLoginForm = "frmLogIn";
         private const string cUsernamePassword = "/usernamepassword/login";
         private const string cEmailVerification = "/email-verification";
