@@ -33,7 +33,7 @@ namespace Stubs
         private readonly HashSet<string> codes = new HashSet<string>();
         private readonly HashSet<string> accessTokens = new HashSet<string>();
         private readonly HashSet<string> refreshTokens = new HashSet<string>();
-        private readonly List<WebSocket> sockets = new List<WebSocket>();
+        private readonly Dictionary<WebSocket, HttpListenerContext> sockets = new Dictionary<WebSocket, HttpListenerContext>();
 
         public SmartHQCloud(string accountFile)
         {
@@ -62,8 +62,9 @@ namespace Stubs
         /// <summary>Break every open websocket.</summary>
         public void DropSockets()
         {
-            foreach (WebSocket socket in openSockets())
-                socket.Abort();
+            lock (sync)
+                foreach (HttpListenerContext context in sockets.Values)
+                    context.Response.Abort();
         }
 
         /// <summary>Refuse every access token given so far; refresh tokens stay good.</summary>
@@ -80,7 +81,7 @@ namespace Stubs
 
         private List<WebSocket> openSockets()
         {
-            lock (sync) return sockets.ToList();
+            lock (sync) return sockets.Keys.ToList();
         }
 
         private async Task serve()
@@ -264,7 +265,7 @@ namespace Stubs
         private async Task stream(HttpListenerContext context)
         {
             WebSocket socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
-            lock (sync) sockets.Add(socket);
+            lock (sync) sockets.Add(socket, context);
             try
             {
                 var buffer = new byte[8192];
