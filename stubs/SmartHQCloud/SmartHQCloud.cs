@@ -253,11 +253,8 @@ namespace Stubs
             service["lastStateTime"] = DateTime.UtcNow.ToString("o");
             answer(context, 200, "{}");
 
-            Task.Run(() =>
-            {
-                Push(new JObject() { ["resource"] = "propertiesChanged", ["id"] = id, ["key"] = service["key"], ["state"] = state.DeepClone() });
-                Push(new JObject() { ["resource"] = "commandResponse", ["id"] = id, ["data"] = new JObject() { ["commandType"] = commandType }, ["status"] = "success" });
-            });
+            Push(new JObject() { ["resource"] = "propertiesChanged", ["id"] = id, ["key"] = service["key"], ["state"] = state.DeepClone() });
+            Push(new JObject() { ["resource"] = "commandResponse", ["id"] = id, ["data"] = new JObject() { ["commandType"] = commandType }, ["status"] = "success" });
         }
 
         // ----- websocket
