@@ -50,7 +50,7 @@ namespace SOLNOTEC.Tests
         protected int count(string request) { lock (cloud.requests) return cloud.requests.FindAll(r => r == request).Count; }
 
         /// <summary>Waits up to ten seconds for a condition.</summary>
-        protected static void waitFor(Func<bool> condition, int seconds = 10)
+        internal static void waitFor(Func<bool> condition, int seconds = 10)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < end)
