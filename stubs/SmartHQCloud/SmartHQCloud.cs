@@ -22,9 +22,9 @@ namespace Stubs
         public readonly JObject account;
         /// <summary>Base address, "http://127.0.0.1:PORT/".</summary>
         public readonly string url;
-        /// <summary>Every request taken, as "METHOD /path".</summary>
+        /// <summary>Every request taken, as "METHOD /path"; lock it to read.</summary>
         public readonly List<string> requests = new List<string>();
-        /// <summary>Every websocket message taken.</summary>
+        /// <summary>Every websocket message taken; lock it to read.</summary>
         public readonly List<JObject> received = new List<JObject>();
 
         private readonly HttpListener listener = new HttpListener();
@@ -100,7 +100,7 @@ namespace Stubs
             HttpListenerRequest request = context.Request;
             // the account pages may be asked with a doubled '/'
             string path = request.Url.AbsolutePath.Trim('/');
-            lock (sync) requests.Add(request.HttpMethod + " /" + path);
+            lock (requests) requests.Add(request.HttpMethod + " /" + path);
             try
             {
                 if (path == "socket" && request.IsWebSocketRequest)
@@ -275,7 +275,7 @@ namespace Stubs
                     message.Write(buffer, 0, result.Count);
                     if (!result.EndOfMessage)
                         continue;
-                    lock (sync) received.Add(JObject.Parse(Encoding.UTF8.GetString(message.ToArray())));
+                    lock (received) received.Add(JObject.Parse(Encoding.UTF8.GetString(message.ToArray())));
                     message.SetLength(0);
                 }
             }
