@@ -57,6 +57,9 @@ namespace SOLNOTEC.Tests
             waitFor(() => responses.Count == 4);
             Assert.Equal(new[] { "triggerAlerts success", "triggerAlerts success", "cyclicStart success", "cyclicStop success" }, responses);
             Assert.False(smartHQ.start(device("fridge1")));
+            device("washer1").services.Values.First(s => s.supports("cyclicCommand")).supportedCommands.RemoveAll(c => c != "cyclicCommand");
+            Assert.False(smartHQ.start(device("washer1")));
+            Assert.False(smartHQ.stop(device("washer1")));
             Assert.Equal(4, count(cPostData));
         }
 

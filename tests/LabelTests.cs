@@ -60,15 +60,18 @@ namespace SOLNOTEC.Tests
                 + "<form id=\"frmLogIn\" method=\"post\">"
                 + "<input type=\"hidden\" name=\"state\" value=\"a&amp;b\">"
                 + "<input name=\"username\" value=\"1\"><input name=\"password\"><input value=\"nameless\">"
-                + "<input name=\"username\" value=\"2\"></form>";
+                + "<input name=\"username\" value=\"2\"><input name=\"uri\" value=\"a/b\"/></form>"
+                + "<form method=\"post\" action=\"/u/consent?state=(1).x\"><input name=\"state\" value=\"s\"></form>";
 
             var inputs = SmartHQAuth.inputs(page, "frmLogIn");
 
-            Assert.Equal(3, inputs.Count);
+            Assert.Equal(4, inputs.Count);
+            Assert.Equal("a/b", inputs["uri"]);
             Assert.Equal("a&b", inputs["state"]);
             Assert.Equal("2", inputs["username"]);
             Assert.Equal(string.Empty, inputs["password"]);
             Assert.Empty(SmartHQAuth.inputs(page, "frmMissing"));
+            Assert.Equal("s", SmartHQAuth.inputs(page, "method=\"post\" action=\"/u/consent?state=(1).x\"")["state"]);
         }
     }
 }

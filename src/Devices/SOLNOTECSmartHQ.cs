@@ -752,7 +752,7 @@ namespace SOLNOTEC.Devices
 
             service = device?.services.Values.FirstOrDefault(s => s.supports(SOLNOTECJson.cCyclicCommand));
             if (service != null)
-                return command(device, service, service.supportedCommands.First(c => c.IndexOf("Start", StringComparison.OrdinalIgnoreCase) >= 0));
+                return command(device, service, service.supportedCommands.FirstOrDefault(c => c.IndexOf("Start", StringComparison.OrdinalIgnoreCase) >= 0));
 
             return false;
         }
@@ -768,7 +768,7 @@ namespace SOLNOTEC.Devices
 
             service = device?.services.Values.FirstOrDefault(s => s.supports(SOLNOTECJson.cCyclicCommand));
             if (service != null)
-                return command(device, service, service.supportedCommands.First(c => c.IndexOf("Stop", StringComparison.OrdinalIgnoreCase) >= 0));
+                return command(device, service, service.supportedCommands.FirstOrDefault(c => c.IndexOf("Stop", StringComparison.OrdinalIgnoreCase) >= 0));
 
             return false;
         }

@@ -261,12 +261,12 @@ namespace SOLNOTEC.Devices
 
             // get the form body
             var form = Regex.Match(page ?? string.Empty,
-                $"<form(?=(?:[^>]*{formId}))[^>]*>(.+?)</form[^>]*>",
+                $"<form(?=(?:[^>]*{Regex.Escape(formId)}))[^>]*>(.+?)</form[^>]*>",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!form.Success) return result;
 
             // get inputs
-            foreach (Match input in Regex.Matches(form.Groups[1].Value, "<input(?:[^/>]+)+/*>", RegexOptions.IgnoreCase))
+            foreach (Match input in Regex.Matches(form.Groups[1].Value, "<input[^>]*>", RegexOptions.IgnoreCase))
             {
                 // Inputs without a non-empty name are skipped; a missing value attribute maps to
                 // an empty string.
@@ -281,8 +281,7 @@ namespace SOLNOTEC.Devices
         }
         private static Dictionary<string, string> formPost(string page)
         {
-            // Uses the attribute text of the first form tag as the pattern to select that same
-            // form in inputs.
+            // Uses the attribute text of the first form tag to select that same form in inputs.
             var m = Regex.Match(page ?? string.Empty, @"<form\s([^>]+)>", RegexOptions.IgnoreCase);
             return m.Success ? inputs(page, m.Groups[1].Value) : new Dictionary<string, string>();
         }
