@@ -205,17 +205,16 @@ namespace SOLNOTEC.Devices
             };
 
             // basic credentials are "{client id}:{client secret}", base64 encoded
-            var basicMsgApiCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{_clientId}:{_clientSecret}"));
+            var basicCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{_clientId}:{_clientSecret}"));
 
             // headers to the standard post object
             var headers = new Dictionary<string, string>()
             {
                 { cAccept /* key */ , cFormValue /* value */ },
-                { cAuthorization /* key */ , $"{cBasic} {basicMsgApiCredentials}" /* value */ }
+                { cAuthorization /* key */ , $"{cBasic} {basicCredentials}" /* value */ }
             };
             // with headers
-            var result = http.postString(cOAuth2Token, SOLNOTECAuth0.form(form.ToArray()), headers, cForm);
-            return result;
+            return http.postString(cOAuth2Token, SOLNOTECAuth0.form(form.ToArray()), headers, cForm);
         }
 
         /// <summary>
@@ -226,21 +225,20 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(nameof(tryRefresh));
 
-            var result = string.Empty;
             {
                 using var http = createHttp();
                 // The field list pairs names with values: grant_type=refresh_token,
                 // refresh_token=<saved token>.
-                result = post(http, new[] { cGrantType, cRefreshToken, cRefreshToken, _refresh });
+                var result = post(http, new[] { cGrantType, cRefreshToken, cRefreshToken, _refresh });
                 if (handleExchangeResult(result)) return true;
 
                 // handle various responses
-                var http_result_value = (int?)http.Response?.StatusCode ?? 0;
+                var statusCode = (int?)http.Response?.StatusCode ?? 0;
                 // A 400, 401 or 403 means the refresh token was refused, so it is dropped and
                 // access falls through to a full login; other failures keep it for a later retry.
-                if (http_result_value == 400 || http_result_value == 401 || http_result_value == 403)
+                if (statusCode == 400 || statusCode == 401 || statusCode == 403)
                 {
-                    onConsole?.Invoke($"bad response {http_result_value}: {result}");
+                    onConsole?.Invoke($"bad response {statusCode}: {result}");
                     _refresh = string.Empty;
                     setAccessToken(string.Empty);
                 }
@@ -331,8 +329,8 @@ namespace SOLNOTEC.Devices
             // The Origin header carries the account host without its trailing slash.
             return http.postString(cAuthUrl + url, form(inputs), new Dictionary<string, string>()
             {
-                { $"Origin", $"{cAuthUrl.TrimEnd('/')}" }
-                , { $"content-type", SOLNOTECAuth0.cForm }
+                { "Origin", cAuthUrl.TrimEnd('/') }
+                , { "content-type", SOLNOTECAuth0.cForm }
             }, cForm);
 
         }
@@ -363,7 +361,7 @@ namespace SOLNOTEC.Devices
 
                 // check credentials
                 if (_clientId.Length == 0 || _clientSecret.Length == 0)
-                {onError?.Invoke($"Instance credentials required"); return false; }
+                {onError?.Invoke("Instance credentials required"); return false; }
                 if (_username.Length == 0 || _password.Length == 0)
                 {return invalidLogin("Username and password required");}
 
@@ -372,7 +370,7 @@ namespace SOLNOTEC.Devices
                 {
                     var page = http.getString(cOAuth2Auth + SOLNOTECAuth0.form(new[] {
                                 cClientId, _clientId,
-                                cResponseType, cOpenId,
+                                cResponseType, cCode,
                                 cLoginHint, cPassword,
                                 cRedirectUri, _redirectUri })
                                 , followRedirects: 1);
@@ -396,11 +394,11 @@ namespace SOLNOTEC.Devices
                     // Auth0 stretches through several pages
                     for (int index = 0; index < 5; index++)
                     {
-                        var res = queryParam(landing, cOpenId);
+                        var code = queryParam(landing, cCode);
                         // An authorization code counts only once the browser has left the account
                         // host, i.e. landed on the redirect URI.
-                        if (res.Length > 0 && !landing.Host.Equals(new Uri(cAuthUrl).Host, StringComparison.OrdinalIgnoreCase))
-                                return handleExchangeMerged(http, res);
+                        if (code.Length > 0 && !landing.Host.Equals(new Uri(cAuthUrl).Host, StringComparison.OrdinalIgnoreCase))
+                                return exchangeCode(http, code);
                         if (landing == null) { onError?.Invoke("abrupt auth termination"); return false; }
                         // stop attempts when login failed
                         var current = page ?? string.Empty;
@@ -428,7 +426,7 @@ namespace SOLNOTEC.Devices
                             // pressed Agree button would.
                             consent["action"] = "consent_submit";
                             consent["consent_submit"] = "Agree";
-                            page = auth0(http, cCosentSubmit, consent);
+                            page = auth0(http, cConsentSubmit, consent);
                             landing = http.landed(ref page, followRedirects: 10);
                             continue;
                         }
@@ -473,12 +471,12 @@ namespace SOLNOTEC.Devices
             return false;
         }
 
-        private bool handleExchangeMerged(SOLNOTECHttp http, string code)
+        private bool exchangeCode(SOLNOTECHttp http, string code)
         {
-            onConsole?.Invoke($"{nameof(handleExchangeMerged)}: ");
+            onConsole?.Invoke($"{nameof(exchangeCode)}: ");
             // Exchanges the authorization code with the same client, so its cookies and region
             // carry over.
-            var result = post(http, new[] { cGrantType, cAuthorizationCode, cOpenId, code });
+            var result = post(http, new[] { cGrantType, cAuthorizationCode, cCode, code });
             if (handleExchangeResult(result)) return true; // got it
 
             onError?.Invoke($"OAuth2 error (code {(int?)http.Response?.StatusCode}): {result}");
@@ -498,7 +496,7 @@ namespace SOLNOTEC.Devices
         private const string cLoginForm = "frmLogIn";
         private const string cUsernamePassword = "/usernamepassword/login";
         private const string cEmailVerification = "/email-verification";
-        private const string cCosentSubmit = "/consent";
+        private const string cConsentSubmit = "/consent";
         private const string cPasswordUrl = "/login/password";
         private const string cOAuth2Token = "/oauth/token";
 
@@ -517,7 +515,7 @@ namespace SOLNOTEC.Devices
 
         private const string cLoginHint = "login_hint";
         private const string cResponseType = "response_type";
-        private const string cOpenId = "code";
+        private const string cCode = "code";
 
         private const string cPassword = "password";
 
