@@ -144,9 +144,9 @@ namespace SOLNOTEC.Devices
             if (m.Success) return m.Groups[1].Value + " Too Low";
             // The trailing number is read as a zero-based sensor index and shown one-based. For
             // example, "leak_sensor_active_0" gives "Leak Sensor 1 Triggered".
-            System.Text.RegularExpressions.Match leak = System.Text.RegularExpressions.Regex.Match(value, @"_(\d+)$"); // trailing sensor id
-            string site = leak.Success ? string.Format(" {0}", Int32.Parse(leak.Groups[1].Value) + 1) : string.Empty;
-            if (leak.Success) value = value.Substring(0, leak.Index);
+            System.Text.RegularExpressions.Match sensorId = System.Text.RegularExpressions.Regex.Match(value, @"_(\d+)$"); // trailing sensor id
+            string sensor = sensorId.Success ? string.Format(" {0}", Int32.Parse(sensorId.Groups[1].Value) + 1) : string.Empty;
+            if (sensorId.Success) value = value.Substring(0, sensorId.Index);
             switch (value)
             {
                 case "end_of_run": return "Cycle Complete";
@@ -168,13 +168,13 @@ namespace SOLNOTEC.Devices
                 case "water_fill_failure_alert": return "Water Fill Failure";
                 case "rinse_aid_reservoir_low_level": return "Rinse Aid Low";
                 case "water_valve_malfunction": return "Water Valve Malfunction";
-                case "sensor_pressure_failure": return "Pressure Sensor" + site;
-                case "water_pressure_failure": return "Water Pressure Sensor" + site;
-                case "leak_sensor_active": return "Leak Sensor" + site + " Triggered";
+                case "sensor_pressure_failure": return "Pressure Sensor" + sensor;
+                case "water_pressure_failure": return "Water Pressure Sensor" + sensor;
+                case "leak_sensor_active": return "Leak Sensor" + sensor + " Triggered";
             }
             // A prefix match is used here, so any "leak_sensor_off..." variant left after removing
             // the id gets the offline label.
-            if (value.StartsWith("leak_sensor_off")) return "Leak Sensor" + site + " Offline";
+            if (value.StartsWith("leak_sensor_off")) return "Leak Sensor" + sensor + " Offline";
             return words(value);
         }
 
@@ -377,28 +377,26 @@ namespace SOLNOTEC.Devices
                 int? endTime = configure.number("endTime");
                 if (endTime.HasValue)
                 {
-                    endTime = configure.number("endTime");
-                    int code = endTime.Value;
                     string unit = (string)configure.config["endTimeUnit"] ?? string.Empty;
                     // The unit is matched by suffix. For example, endTime 5 with unit "...Minutes"
                     // gives 300 seconds, and with "...Hours" gives 18000. With any other unit, or
                     // none, the value is taken as seconds.
-                    if (unit.EndsWith("Minutes")) return code * 60;
-                    if (unit.EndsWith("Hours")) return code * 3600;
-                    return code;
+                    if (unit.EndsWith("Minutes")) return endTime.Value * 60;
+                    if (unit.EndsWith("Hours")) return endTime.Value * 3600;
+                    return endTime.Value;
                 }
             }
             // This path is reached when there is no configure service or when it has no endTime.
-            SmartHQService timer = this.runStatus;
-            int? wh = timer != null ? timer.number("remainingTime") : null;
+            SmartHQService run = this.runStatus;
+            int? remaining = run != null ? run.number("remainingTime") : null;
             // With no remaining time, the countdown is 0 rather than unknown.
-            if (!wh.HasValue) return 0;
-            string constant = (string)timer.config["remainingTimeUnit"] ?? string.Empty;
-            if (constant.EndsWith("Seconds")) return wh.Value;
-            if (constant.EndsWith("Hours")) return wh.Value * 3600;
+            if (!remaining.HasValue) return 0;
+            string remainingUnit = (string)run.config["remainingTimeUnit"] ?? string.Empty;
+            if (remainingUnit.EndsWith("Seconds")) return remaining.Value;
+            if (remainingUnit.EndsWith("Hours")) return remaining.Value * 3600;
             // When no unit is given, remainingTime is taken as minutes. For example, 45 gives 2700
             // seconds.
-            return wh.Value * 60;
+            return remaining.Value * 60;
         }
 
         /// <summary>
@@ -415,11 +413,11 @@ namespace SOLNOTEC.Devices
 
             // Each field keeps its previous value when the key is missing, so partial entities do
             // not clear known data.
-            this.ID = (string)data[(object)"id"] ?? this.ID;
-            this.deviceType = (string)data[(object)"type"] ?? this.deviceType;
-            this.gatewayId = (string)data[(object)"gatewayId"] ?? this.gatewayId;
+            this.ID = (string)data["id"] ?? this.ID;
+            this.deviceType = (string)data["type"] ?? this.deviceType;
+            this.gatewayId = (string)data["gatewayId"] ?? this.gatewayId;
 
-            string given = (string)data[(object)"label"] ?? (string)data[(object)"gatewayNickName"];
+            string given = (string)data["label"] ?? (string)data["gatewayNickName"];
             // Only a changed label counts as a change. The fallback name built from the kind below
             // does not.
             if (!string.IsNullOrEmpty(given) && given != this.Name) { this.Name = given; changed = true; }
@@ -427,30 +425,30 @@ namespace SOLNOTEC.Devices
             // case. For example, "dishwasher" gives "Dishwasher".
             if (string.IsNullOrEmpty(this.Name)) this.Name = char.ToUpper(this.kind.FirstOrDefault()).ToString() + (this.kind.Length > 1 ? this.kind.Substring(1) : string.Empty);
 
-            this.Model = (string)data[(object)"model"] ?? this.Model;
-            this.SerialNumber = (string)data[(object)"serialNo"] ?? this.SerialNumber;
-            this.FirmwareVersion = (string)data[(object)"firmwareVersion"] ?? this.FirmwareVersion;
-            this.MAC = (string)data[(object)"macAddress"] ?? this.MAC;
-            this.Manufacturer = (string)data[(object)"manufacturer"] ?? (string)data[(object)"thingManufacturer"] ?? this.Manufacturer;
+            this.Model = (string)data["model"] ?? this.Model;
+            this.SerialNumber = (string)data["serialNo"] ?? this.SerialNumber;
+            this.FirmwareVersion = (string)data["firmwareVersion"] ?? this.FirmwareVersion;
+            this.MAC = (string)data["macAddress"] ?? this.MAC;
+            this.Manufacturer = (string)data["manufacturer"] ?? (string)data["thingManufacturer"] ?? this.Manufacturer;
 
-            string val = (string)data[(object)"available"];
+            string available = (string)data["available"];
             // ackAvailable already rebuilds the derived fields when availability flips; they are
             // rebuilt again at the end anyway.
-            if (val != null) changed |= this.ackAvailable(val);
+            if (available != null) changed |= this.ackAvailable(available);
 
-            JArray kinds = data[(object)"alert.types"] as JArray;
+            JArray types = data["alert.types"] as JArray;
             // The whole list is replaced, so an array missing from an entity keeps the old alerts,
             // while an empty array clears them.
-            if (kinds != null) this.alertTypes = kinds.Select(t => (string)t).ToList();
+            if (types != null) this.alertTypes = types.Select(t => (string)t).ToList();
 
-            JArray services = data[(object)"resources"] as JArray;
+            JArray services = data["resources"] as JArray;
             if (services != null)
             {
                 lock (this.services)
                 {
                     foreach (JToken service in services)
                     {
-                        string key = (string)service[(object)"key"] ?? string.Empty;
+                        string key = (string)service["key"] ?? string.Empty;
                         // Resources without a key cannot be stored by key, so they are skipped.
                         if (key.Length == 0) continue;
                         // New keys create a service. Services left out of this entity are kept,
@@ -474,14 +472,14 @@ namespace SOLNOTEC.Devices
         /// </summary>
         internal bool ackService(JToken data)
         {
-            string key = (string)(data != null ? data[(object)"key"] : null) ?? string.Empty;
+            string key = (string)(data != null ? data["key"] : null) ?? string.Empty;
             if (key.Length == 0) return false;
             SmartHQService stored;
             lock (this.services)
             {
                 if (!this.services.TryGetValue(key, out stored)) this.services[key] = stored = new SmartHQService();
             }
-            // The service's ack runs outside the map lock. Only the lookup-or-add step is under
+            // The service's update runs outside the map lock. Only the lookup-or-add step is under
             // the lock.
             bool changed = stored.update(data);
             this.deviceStatus();
