@@ -129,7 +129,7 @@ namespace SOLNOTEC.Devices
 
                 // Auth errors only report through onError; they do not close the stream
                 // themselves.
-                auth.onError = disconnect;
+                auth.onError = authError;
                 auth.onInvalidLogin = loginInvalid;
                 auth.onToken = saveToken;
 
@@ -346,9 +346,9 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Create or update a device from the SmartHQ entity JSON.</summary>
-        private void updateDevice(JToken v)
+        private void updateDevice(JToken data)
         {
-            string deviceId = (string)v?[SmartHQAppliance.cHeaderDeviceId] ?? string.Empty;
+            string deviceId = (string)data?[SmartHQAppliance.cHeaderDeviceId] ?? string.Empty;
 
             onConsole?.Invoke("SOLNOTECSmartHQ.updateDevice: " + deviceId);
 
@@ -373,10 +373,10 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            // Load runs outside the lock so callbacks and parsing do not hold the Devices lock.
-            bool changed = device.ack(v);
+            // ack runs outside the lock so callbacks and parsing do not hold the Devices lock.
+            bool changed = device.ack(data);
 
-            // A new device raises onAdd only, even if Load reported changes; onUpdate is for
+            // A new device raises onAdd only, even if ack reported changes; onUpdate is for
             // devices already known.
             if (newDevice)
             {
@@ -630,7 +630,7 @@ namespace SOLNOTEC.Devices
                 switch (resource)
                 {
                     case SOLNOTECJson.cPropertiesChanged:          // Property values changed
-                        if (device != null && device.ackService((JObject)json))
+                        if (device != null && device.ackService(json))
                             onUpdate?.Invoke(device);
                         break;
 
@@ -676,7 +676,7 @@ namespace SOLNOTEC.Devices
                         // Any other message reloads that one appliance; if the request fails the
                         // message itself is applied as the device data.
                         JObject loaded = requestJson("OnDemand_Whirlpool/v1/appliances/" + (string)json[SmartHQAppliance.cHeaderDeviceId]);
-                        updateDevice((JToken)(loaded ?? json));
+                        updateDevice(loaded ?? json);
                         break;
                 }
             }
@@ -714,7 +714,7 @@ namespace SOLNOTEC.Devices
             var data = new JObject() { [SOLNOTECJson.cCommandType] = commandType };
             if (fields != null)
                 foreach (var f in fields)
-                    data[f.Key] = f.Value == null ? (JToken)new JValue((object)null) : JToken.FromObject(f.Value);
+                    data[f.Key] = f.Value == null ? new JValue((object)null) : JToken.FromObject(f.Value);
 
             JObject body = new JObject()
             {
@@ -799,7 +799,7 @@ namespace SOLNOTEC.Devices
 
         // ----- events -----------------------------------------------------
 
-        private void disconnect(string data)
+        private void authError(string data)
         {
             onError?.Invoke("SOLNOTECSmartHQ.disconnect: " + data);
         }
