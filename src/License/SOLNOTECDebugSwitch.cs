@@ -60,8 +60,8 @@ namespace SOLNOTEC.License
             offSwitch          = new SOLNOTECFileFlag(SOLNOTECIniFiles.DIRECTORY, hfLicense.gs.se(325));
             foreach (var flag in new[] { onSwitch, offSwitch })
             {
-                flag.onException        = logAndError;
-                flag.onChanged          = logAndDisplay;
+                flag.onException        = flagException;
+                flag.onChanged          = flagChanged;
                 flag.Start();
             }
         }
@@ -93,14 +93,14 @@ namespace SOLNOTEC.License
             // The display hook is set only once, so a handler assigned earlier is kept.
             if (Logger.displayMessage == null) Logger.displayMessage = logAndDisplay;
         }
-        private void logAndError(string message, Exception exception)
+        private void flagException(string message, Exception exception)
         {
             onException?.Invoke(message, exception);
         }
         /// <summary>
         /// Flag change callbacks land here and just re-evaluate both flags.
         /// </summary>
-        private void logAndDisplay(bool arg)
+        private void flagChanged(bool arg)
         {
             evaluate();
         }

@@ -55,15 +55,15 @@ namespace SOLNOTEC.License
             {
                 string contents    = string.Empty;
                 bool retValue      = CrestronConsole.SendControlSystemCommand(hfLicense.gs.se(11792), ref contents);
-                var  v_match       = versionMatch(contents);
-                onConsole?.Invoke(string.Format(hfLicense.gs.se(11807), retValue, v_match.Success));
+                var  match         = versionMatch(contents);
+                onConsole?.Invoke(string.Format(hfLicense.gs.se(11807), retValue, match.Success));
                 // A failed match leaves all cached values unset, so a later call can retry while
                 // attempts remain.
-                if (!v_match.Success) return;
-                _VersionMajorRev   = int.Parse(v_match.Groups[2].Value);
-                _VersionMinorRev   = int.Parse(v_match.Groups[3].Value);
+                if (!match.Success) return;
+                _VersionMajorRev   = int.Parse(match.Groups[2].Value);
+                _VersionMinorRev   = int.Parse(match.Groups[3].Value);
                 // The version string is stored last, so it is set only after both numbers parse.
-                _VersionHome       = v_match.Groups[1].Value;
+                _VersionHome       = match.Groups[1].Value;
             }
             catch (Exception e)
             {
@@ -75,16 +75,16 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke(hfLicense.gs.se(11880));
              
-            Match v_match      = Match.Empty;
+            Match match        = Match.Empty;
             foreach(var pattern in new string[]{
                 hfLicense.gs.se(11911),
                 hfLicense.gs.se(11920)})  {
                     // The prefixes are matched literally, and the first one found wins.
-                    v_match        = Regex.Match(contents ?? string.Empty,Regex.Escape(pattern)+hfLicense.gs.se(11948));
-                    if (v_match.Success) break;
+                    match          = Regex.Match(contents ?? string.Empty,Regex.Escape(pattern)+hfLicense.gs.se(11948));
+                    if (match.Success) break;
                 }
             
-            return v_match;
+            return match;
         }
     }
     #endregion SOLNOTECHomeVersion - parse the control system firmware version
