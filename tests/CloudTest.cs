@@ -16,6 +16,8 @@ namespace SOLNOTEC.Tests
     [Collection("cloud")]
     public abstract class CloudTest : IDisposable
     {
+        protected const string cDeviceList = "GET /v2/SingleComponent_EntityConfigurationWhirlpool/v1/subscriptions/me";
+
         protected readonly SmartHQCloud cloud = new SmartHQCloud(Path.Combine(AppContext.BaseDirectory, "account.json"));
         protected readonly SOLNOTECSmartHQ smartHQ;
         protected readonly List<string> errors = new List<string>();

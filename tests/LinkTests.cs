@@ -10,7 +10,6 @@ namespace SOLNOTEC.Tests
     public class LinkTests : CloudTest
     {
         private const string cAuthorize = "GET /oauth2/authorize";
-        private const string cDeviceList = "GET /v2/SingleComponent_EntityConfigurationWhirlpool/v1/subscriptions/me";
 
         [Fact]
         public void linkSignsInLoadsEveryPageAndStreams()

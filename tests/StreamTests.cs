@@ -98,10 +98,10 @@ namespace SOLNOTEC.Tests
         {
             cloud.DropSockets();
             waitFor(() => !smartHQ.isStreaming);
-            int loads = count("GET /v2/SingleComponent_EntityConfigurationWhirlpool/v1/subscriptions/me");
+            int loads = count(cDeviceList);
 
             waitFor(() => registers == 2 && smartHQ.isStreaming, SOLNOTECSmartHQ.cReopenSeconds + 5);
-            Assert.True(count("GET /v2/SingleComponent_EntityConfigurationWhirlpool/v1/subscriptions/me") > loads);
+            Assert.True(count(cDeviceList) > loads);
         }
 
         [Fact]
